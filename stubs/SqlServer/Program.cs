@@ -175,8 +175,8 @@ class Connection
             position += 1;
         else if (type == 0x6A || type == 0x6C)
             position += 3;
-        else if (type == 0xA7 || type == 0xAF || type == 0xE7 || type == 0xEF)
-            position += 7;
+        else if (IsText(type))
+            position += type == 0x23 || type == 0x63 ? 9 : 7;
         else
             throw new NotSupportedException("Parameter " + parameter.Name + " has TDS type 0x" + type.ToString("X2") + ", which this stand-in does not support.");
         parameter.TypeInfo = message.Skip(start).Take(position - start).ToArray();
@@ -187,14 +187,16 @@ class Connection
     static object ReadValue(byte[] message, ref int position, byte[] typeInfo)
     {
         byte type = typeInfo[0];
-        if (type == 0xA7 || type == 0xAF || type == 0xE7 || type == 0xEF)
+        if (IsText(type))
         {
-            Encoding encoding = type >= 0xE7 ? Encoding.Unicode : Ansi;
-            if (BitConverter.ToUInt16(typeInfo, 1) != 0xFFFF)
+            Encoding encoding = TextEncoding(type);
+            if (type == 0x23 || type == 0x63 || BitConverter.ToUInt16(typeInfo, 1) != 0xFFFF)
             {
-                int length = BitConverter.ToUInt16(message, position);
-                position += 2;
-                if (length == 0xFFFF)
+                // text and ntext have a four-byte length, the others two; all ones means NULL.
+                bool isLong = type == 0x23 || type == 0x63;
+                int length = isLong ? BitConverter.ToInt32(message, position) : BitConverter.ToUInt16(message, position);
+                position += isLong ? 4 : 2;
+                if (length == -1 || (!isLong && length == 0xFFFF))
                     return null;
                 position += length;
                 return encoding.GetString(message, position - length, length);
@@ -231,9 +233,9 @@ class Connection
     {
         byte type = typeInfo[0];
         bool isNull = value == null || value is DBNull;
-        if (type == 0xA7 || type == 0xAF || type == 0xE7 || type == 0xEF)
+        if (IsText(type))
         {
-            byte[] text = isNull ? null : (type >= 0xE7 ? Encoding.Unicode : Ansi).GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
+            byte[] text = isNull ? null : TextEncoding(type).GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
             int maximum = BitConverter.ToUInt16(typeInfo, 1);
             if (maximum != 0xFFFF)
             {
@@ -384,6 +386,16 @@ class Connection
         else
             EnvChange(reply, request == 7 ? (byte)9 : (byte)10, new byte[] { 0 }, descriptor);
         Done(reply, 0xFD, 0, 0);
+    }
+
+    static bool IsText(byte type)
+    {
+        return type == 0xA7 || type == 0xAF || type == 0xE7 || type == 0xEF || type == 0x23 || type == 0x63;
+    }
+
+    static Encoding TextEncoding(byte type)
+    {
+        return type == 0xE7 || type == 0xEF || type == 0x63 ? Encoding.Unicode : Ansi;
     }
 
     static byte[] VarChar(string text)
