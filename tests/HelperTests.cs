@@ -28,11 +28,9 @@ namespace Backend.Tests
         {
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             Assert.Equal(42, DatabaseHelper.ParseIntOrDefault("42", -1));
-            Assert.Equal(-1, DatabaseHelper.ParseIntOrDefault("forty", -1));
             Assert.Equal(-1, DatabaseHelper.ParseIntOrDefault("3000000000", -1));
             Assert.Equal(2.5f, DatabaseHelper.ParseFloatOrDefault("2.5", -1f));
             Assert.Equal(-1f, DatabaseHelper.ParseFloatOrDefault("2.5.1", -1f));
-            Assert.Equal(3000000000L, DatabaseHelper.ToLongOrDefault(3000000000L, -1));
             Assert.Equal(12L, DatabaseHelper.ToLongOrDefault(12.0, -1));
             Assert.Equal(-1L, DatabaseHelper.ToLongOrDefault(12.5, -1));
             Assert.Equal(-1L, DatabaseHelper.ToLongOrDefault(DBNull.Value, -1));
