@@ -190,10 +190,10 @@ class Connection
         if (IsText(type))
         {
             Encoding encoding = TextEncoding(type);
-            if (type == 0x23 || type == 0x63 || BitConverter.ToUInt16(typeInfo, 1) != 0xFFFF)
+            // text and ntext have a four-byte length, the others two (or PLP for MAX); all ones means NULL.
+            bool isLong = type == 0x23 || type == 0x63;
+            if (isLong || BitConverter.ToUInt16(typeInfo, 1) != 0xFFFF)
             {
-                // text and ntext have a four-byte length, the others two; all ones means NULL.
-                bool isLong = type == 0x23 || type == 0x63;
                 int length = isLong ? BitConverter.ToInt32(message, position) : BitConverter.ToUInt16(message, position);
                 position += isLong ? 4 : 2;
                 if (length == -1 || (!isLong && length == 0xFFFF))
