@@ -25,8 +25,11 @@ namespace AssemblyLoading
 						// The manifest resource must carry exactly the executing assembly's simple
 						// name; the first match is loaded and the constructor returns, so later
 						// resources are never read.
-						Stream resourceStream = executingAssembly.GetManifestResourceStream(assemblyName);
-						byte[] rawAssembly = StreamUtil.ReadAllBytes(resourceStream);
+						byte[] rawAssembly;
+						using (Stream resourceStream = executingAssembly.GetManifestResourceStream(assemblyName))
+						{
+							rawAssembly = StreamUtil.ReadAllBytes(resourceStream);
+						}
 						embeddedAssembly = Assembly.Load(rawAssembly);
 						return;
 					}
