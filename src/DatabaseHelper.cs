@@ -199,7 +199,7 @@ int size,object value)
             // The return-value parameter is added after the caller's parameters, so an outputIndex
             // counts the caller's array from 0. With three caller parameters, indexes 0 to 2 are
             // theirs and the procedure's return value sits at index 3.
-            command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@ReturnValue", System.Data.SqlDbType.Int, 4, System.Data.ParameterDirection.ReturnValue, false, ((byte)(0)), ((byte)(0)), string.Empty, System.Data.DataRowVersion.Default, null));
+            command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@ReturnValue", System.Data.SqlDbType.Int, 4, System.Data.ParameterDirection.ReturnValue, false, 0, 0, string.Empty, System.Data.DataRowVersion.Default, null));
             return command;
         }
         // دستور مورد نظر به صورت استور است
@@ -216,7 +216,7 @@ int size,object value)
             }
             // This is added last, for the same reason as in CreateTextCommand. The return value is
             // at index parameters.Length, or 0 when parameters is null.
-            command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@ReturnValue", System.Data.SqlDbType.Int, 4, System.Data.ParameterDirection.ReturnValue, false, ((byte)(0)), ((byte)(0)), string.Empty, System.Data.DataRowVersion.Default, null));
+            command.Parameters.Add(new System.Data.SqlClient.SqlParameter("@ReturnValue", System.Data.SqlDbType.Int, 4, System.Data.ParameterDirection.ReturnValue, false, 0, 0, string.Empty, System.Data.DataRowVersion.Default, null));
             return command;
         }
         // دستور مورد نظر به صورت استور است
