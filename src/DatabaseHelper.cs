@@ -303,7 +303,7 @@ int size,object value)
             try
             {
                 SqlCommand command = CreateProcedureCommand(procedureName, parameters);
-                int affectedRows = command.ExecuteNonQuery();
+                command.ExecuteNonQuery();
                 // Output values are filled in only after ExecuteNonQuery finishes. outputIndex is
                 // a position in command.Parameters, where the caller's parameters come first and
                 // @ReturnValue comes last.
@@ -363,7 +363,7 @@ int size,object value)
             try
             {
                 SqlCommand command = CreateTextCommand(commandText, parameters);
-                int affectedRows = command.ExecuteNonQuery();
+                command.ExecuteNonQuery();
                 result = command.Parameters[outputIndex].Value;
             }
             catch (SqlException sqlEx)
@@ -439,7 +439,7 @@ int size,object value)
                 SqlCommand command = CreateTextCommand(commandText, parameters);
                 transaction = connection.BeginTransaction();
                 command.Transaction = transaction;
-                int affectedRows = command.ExecuteNonQuery();
+                command.ExecuteNonQuery();
                 result = command.Parameters[outputIndex].Value;
                 transaction.Commit();
             }
@@ -515,7 +515,7 @@ int size,object value)
                 SqlCommand command = CreateProcedureCommand(procedureName, parameters);
                 transaction = connection.BeginTransaction();
                 command.Transaction = transaction;
-                int affectedRows = command.ExecuteNonQuery();
+                command.ExecuteNonQuery();
                 result = command.Parameters[outputIndex].Value;
                 transaction.Commit();
 
@@ -626,7 +626,7 @@ int size,object value)
                 SqlDataAdapter adapter = new SqlDataAdapter(command);
                 // The adapter finds the connection already open, so it leaves it open after Fill.
                 // The caller has to call CloseConnection afterwards.
-                int rowCount = adapter.Fill(table);
+                adapter.Fill(table);
             }
             catch (SqlException sqlEx)
             {
@@ -659,7 +659,7 @@ int size,object value)
                 // anything. The caller commits or rolls back, then calls CloseConnection.
                 SqlCommand command = CreateProcedureCommand(procedureName, parameters);
                 command.Transaction = transaction;
-                int affectedRows = command.ExecuteNonQuery();
+                command.ExecuteNonQuery();
                 result = command.Parameters[outputIndex].Value;
             }
             catch (SqlException sqlEx)
