@@ -51,7 +51,7 @@ namespace AssemblyLoading
 			// If no matching resource was found at type initialization, every request is declined.
 			if (embeddedAssembly == null)
 			{
-				return embeddedAssembly;
+				return null;
 			}
 			// Only resources of the embedded assembly are matched, and names must be equal
 			// exactly, including case.
